@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -95,6 +96,7 @@ namespace MetaService
         }
 
         public static void MQL_LogMessage( string msg) {
+            AddLog?.Invoke(msg);
             // Only the exact text "Error" sets the flag.
             if (msg == "Error")
                 Errorinloading = true;
@@ -114,11 +116,12 @@ namespace MetaService
             });
             // Windows Forms needs a single-threaded apartment.
             thread.SetApartmentState(ApartmentState.STA);
+            Session.StartingForm = null;
             thread.Start();
 
-            // Gives the form thread a moment to start, though nothing waits for the form to exist.
-            // The method returns true whether or not it did.
-            Thread.Sleep(200);
+            // Returns once this new window is shown, so that Setsettings and the log find it.
+            while (Session.StartingForm?.Created != true)
+                Thread.Sleep(10);
             return true;
         }
         
@@ -159,15 +162,11 @@ namespace MetaService
         public static string AccountCurrencies => CurrentMQLEvent.AccountCurrencies;
 
 
-        /// <summary>
-        /// The '/' in a custom format string is the current culture's date separator, so this text
-        /// can use '.' or '-' on other cultures; the same applies to the two properties below.
-        /// </summary>
-        public static string EventDateFrom => CurrentMQLEvent.DateFrom.ToString("yyyy/MM/dd");
+        public static string EventDateFrom => CurrentMQLEvent.DateFrom.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture);
 
-        public static string EventDateTo => CurrentMQLEvent.DateTo.ToString("yyyy/MM/dd");
+        public static string EventDateTo => CurrentMQLEvent.DateTo.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture);
 
-        public static string EventDateCandlesFrom => CurrentMQLEvent.DateCandlesFrom.ToString("yyyy/MM/dd");
+        public static string EventDateCandlesFrom => CurrentMQLEvent.DateCandlesFrom.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture);
 
         public static EnumMqlEventStatus EventStatus => CurrentMQLEvent.MqlEventStatus;
 
