@@ -43,7 +43,6 @@ namespace MetaService
             TimeFrameCmbBx.SelectedIndex = 0;
             CurrencyCmbBx.Items.AddRange(Enum.GetValues(typeof(Currencies)).Cast<object>().ToArray());
             CurrencyCmbBx.SelectedIndex = 0;
-            LeverageCmbBx.Items.AddRange(new object[] { "1:50", "1:100", "1:500" });
 
             TableLayoutPanel table = new TableLayoutPanel { ColumnCount = 2, AutoSize = true };
             foreach ((string label, Control control) in new (string, Control)[] {
