@@ -29,8 +29,13 @@ namespace MetaService
         public static void Setsettings(string str)
         {
             try {
+                // The host calls from its own thread; the window's controls are changed on the window's.
+                if (Session.StartingForm.InvokeRequired) {
+                    Session.StartingForm.Invoke(new Action(() => Setsettings(str)));
+                    return;
+                }
 
-                string[] splitedstr = str.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] splitedstr = str.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
                 foreach (string item in splitedstr) {
                     // Only the text between the first and second '=' is used as the value, and
@@ -182,7 +187,7 @@ namespace MetaService
                     // The ExecutionDone branch also checks the invocation list, and anything
                     // thrown in this setter, including by a handler, ends up in a message box
                     // rather than reaching the caller.
-                    if (CurrentMQLEvent.MqlEventStatus == EnumMqlEventStatus.ExecutionDone && CurrentMQLEvent_ExecutionCompleted.GetInvocationList().Length > 0) {
+                    if (CurrentMQLEvent.MqlEventStatus == EnumMqlEventStatus.ExecutionDone && CurrentMQLEvent_ExecutionCompleted?.GetInvocationList().Length > 0) {
 
                         // The sender passed to handlers is the symbol name string, not this class.
                         CurrentMQLEvent_ExecutionCompleted?.Invoke(CurrentMQLEvent.SymbolName, CurrentMQLEvent);
@@ -206,11 +211,11 @@ namespace MetaService
         public static void ReadyToRun() {
 
             try {
-                if (CurrentMQLEvent_ExecutionCompleted.GetInvocationList().Length > 0) {
+                if (CurrentMQLEvent_ExecutionCompleted?.GetInvocationList().Length > 0) {
                     // Handlers get a new event with only Event set, so its symbol, dates and
-                    // status are defaults; the sender still comes from CurrentMQLEvent, which must
-                    // already be loaded.
-                    CurrentMQLEvent_ExecutionCompleted?.Invoke(CurrentMQLEvent.SymbolName, new MQLEvent
+                    // status are defaults; the sender is CurrentMQLEvent's symbol name, or null
+                    // before any event is loaded.
+                    CurrentMQLEvent_ExecutionCompleted?.Invoke(CurrentMQLEvent?.SymbolName, new MQLEvent
                     {
                         Event = DLLEvents.BacktestReadyToRun
                     });

@@ -39,8 +39,13 @@ namespace MetaService.Tests
         [Fact]
         public void SetsettingsFillsAndLocksTheWindowAndSkipsWhatItCannotRead()
         {
-            MQL5CSharp.Setsettings(Tester);
+            Thread formThread = (Thread)form.Invoke(new Func<Thread>(() => Thread.CurrentThread)), changedOn = null;
+            form.SymbolsListCmbBx.SelectedIndexChanged += (sender, e) => changedOn = Thread.CurrentThread;
 
+            // Windows line endings, from the host's thread.
+            MQL5CSharp.Setsettings(Tester.Replace("\n", "\r\n"));
+
+            Assert.Same(formThread, changedOn);
             Assert.Equal("GBPUSD", form.SymbolsListCmbBx.Text);
             Assert.Equal(EnumTimeFrame.H4, form.TimeFrameCmbBx.SelectedItem);
             Assert.Equal(Currencies.EUR, form.CurrencyCmbBx.SelectedItem);
