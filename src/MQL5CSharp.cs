@@ -40,11 +40,11 @@ namespace MetaService
                 foreach (string item in splitedstr) {
                     // Only the text between the first and second '=' is used as the value, and
                     // lines without '=' are skipped.
-                    string[] skud = item.Split('=');
-                    if (skud == null || skud.Count() < 2) continue;
+                    string[] keyValue = item.Split('=');
+                    if (keyValue == null || keyValue.Count() < 2) continue;
 
-                    if (skud[0] == "Symbol") {
-                        string symbol = skud[1];
+                    if (keyValue[0] == "Symbol") {
+                        string symbol = keyValue[1];
                         foreach (object itm in Session.StartingForm.SymbolsListCmbBx.Items) {
                             if ((itm as Symbols).Name == symbol) {
                                 Session.StartingForm.SymbolsListCmbBx.SelectedItem = itm;
@@ -56,11 +56,11 @@ namespace MetaService
                                 break;
                             }
                         }
-                    } else if (skud[0] == "Period") {
-                        if (Enum.TryParse(skud[1], out EnumTimeFrame val))
+                    } else if (keyValue[0] == "Period") {
+                        if (Enum.TryParse(keyValue[1], out EnumTimeFrame val))
                             Session.StartingForm.TimeFrameCmbBx.SelectedItem = val;
-                    } else if (skud[0] == "FromDate") {
-                        if (DateTime.TryParse(skud[1], out DateTime fromdate)) {
+                    } else if (keyValue[0] == "FromDate") {
+                        if (DateTime.TryParse(keyValue[1], out DateTime fromdate)) {
                             Session.StartingForm.StartDate.Value = fromdate;
 
                             // The candle range starts 21 days before the test start and may not go
@@ -71,26 +71,26 @@ namespace MetaService
 
                             Session.StartingForm.StartDate.Enabled = false;
                         }
-                    } else if (skud[0] == "ToDate") {
-                        if (DateTime.TryParse(skud[1], out DateTime todate)) {
+                    } else if (keyValue[0] == "ToDate") {
+                        if (DateTime.TryParse(keyValue[1], out DateTime todate)) {
                             Session.StartingForm.EndDate.Value = todate;
                             Session.StartingForm.EndDate.Enabled = false;
                         }
-                    } else if (skud[0] == "Deposit") {
+                    } else if (keyValue[0] == "Deposit") {
                         // Only unsigned integers are accepted, so negative or non-numeric values
                         // leave the field unchanged.
-                        if (uint.TryParse(skud[1], out uint intvalue))
-                            Session.StartingForm.Deposittxtbx.Text = skud[1];
-                    } else if (skud[0] == "Currency") {
-                        if (Enum.TryParse(skud[1], out Currencies acctval))
+                        if (uint.TryParse(keyValue[1], out uint intvalue))
+                            Session.StartingForm.Deposittxtbx.Text = keyValue[1];
+                    } else if (keyValue[0] == "Currency") {
+                        if (Enum.TryParse(keyValue[1], out Currencies acctval))
                             Session.StartingForm.CurrencyCmbBx.SelectedItem = acctval;
-                    } else if (skud[0] == "Leverage") {
+                    } else if (keyValue[0] == "Leverage") {
                         // The leverage is shown as a ratio, so 100 becomes "1:100".
-                        if (uint.TryParse(skud[1], out uint intval))
-                            Session.StartingForm.LeverageCmbBx.Text = $"1:{skud[1]}";
-                    } else if (skud[0] == "ExecutionMode") {
-                        if (uint.TryParse(skud[1], out uint intval))
-                            Session.StartingForm.OrderExecutionDelay.Text = skud[1];
+                        if (uint.TryParse(keyValue[1], out uint intval))
+                            Session.StartingForm.LeverageCmbBx.Text = $"1:{keyValue[1]}";
+                    } else if (keyValue[0] == "ExecutionMode") {
+                        if (uint.TryParse(keyValue[1], out uint intval))
+                            Session.StartingForm.OrderExecutionDelay.Text = keyValue[1];
                     }
                 }
 
