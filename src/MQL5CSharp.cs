@@ -41,7 +41,7 @@ namespace MetaService
                     // Only the text between the first and second '=' is used as the value, and
                     // lines without '=' are skipped.
                     string[] keyValue = item.Split('=');
-                    if (keyValue == null || keyValue.Count() < 2) continue;
+                    if (keyValue.Length < 2) continue;
 
                     if (keyValue[0] == "Symbol") {
                         string symbol = keyValue[1];
@@ -79,17 +79,17 @@ namespace MetaService
                     } else if (keyValue[0] == "Deposit") {
                         // Only unsigned integers are accepted, so negative or non-numeric values
                         // leave the field unchanged.
-                        if (uint.TryParse(keyValue[1], out uint intvalue))
+                        if (uint.TryParse(keyValue[1], out _))
                             Session.StartingForm.Deposittxtbx.Text = keyValue[1];
                     } else if (keyValue[0] == "Currency") {
                         if (Enum.TryParse(keyValue[1], out Currencies acctval))
                             Session.StartingForm.CurrencyCmbBx.SelectedItem = acctval;
                     } else if (keyValue[0] == "Leverage") {
                         // The leverage is shown as a ratio, so 100 becomes "1:100".
-                        if (uint.TryParse(keyValue[1], out uint intval))
+                        if (uint.TryParse(keyValue[1], out _))
                             Session.StartingForm.LeverageCmbBx.Text = $"1:{keyValue[1]}";
                     } else if (keyValue[0] == "ExecutionMode") {
-                        if (uint.TryParse(keyValue[1], out uint intval))
+                        if (uint.TryParse(keyValue[1], out _))
                             Session.StartingForm.OrderExecutionDelay.Text = keyValue[1];
                     }
                 }
