@@ -50,7 +50,7 @@ namespace MetaService
                                 Session.StartingForm.SymbolsListCmbBx.SelectedItem = itm;
                                 // Runs the form's symbol-change handler with null event data after
                                 // selecting the symbol.
-                                Session.StartingForm.comboBox1_SelectedIndexChanged(Session.StartingForm.SymbolsListCmbBx, null);
+                                Session.StartingForm.SymbolsListCmbBx_SelectedIndexChanged(Session.StartingForm.SymbolsListCmbBx, null);
 
                                 Session.StartingForm.SymbolsListCmbBx.Enabled = false;
                                 break;

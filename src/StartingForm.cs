@@ -55,7 +55,7 @@ namespace MetaService
             }
             Controls.Add(table);
 
-            SymbolsListCmbBx.SelectionChangeCommitted += comboBox1_SelectedIndexChanged;
+            SymbolsListCmbBx.SelectionChangeCommitted += SymbolsListCmbBx_SelectedIndexChanged;
             TimeFrameCmbBx.SelectedIndexChanged += FillLastEvent;
             CurrencyCmbBx.SelectedIndexChanged += FillLastEvent;
             StartDate.ValueChanged += FillLastEvent;
@@ -73,7 +73,7 @@ namespace MetaService
         /// <summary>
         /// Queues a request for the selected symbol with the window's choices.
         /// </summary>
-        public void comboBox1_SelectedIndexChanged(object sender, EventArgs e)
+        public void SymbolsListCmbBx_SelectedIndexChanged(object sender, EventArgs e)
         {
             if (!(SymbolsListCmbBx.SelectedItem is Symbols symbol)) return;
 

@@ -71,7 +71,7 @@ namespace MetaService.Tests
             Assert.NotSame(Thread.CurrentThread, formThread);
 
             // With no symbol selected, nothing is queued.
-            form.comboBox1_SelectedIndexChanged(form.SymbolsListCmbBx, null);
+            form.SymbolsListCmbBx_SelectedIndexChanged(form.SymbolsListCmbBx, null);
             Assert.False(MQL5CSharp.AnyEvent);
 
             MQL5CSharp.CloseApp();
